@@ -7,6 +7,9 @@ namespace MELDAREL;
 
 public partial class SettingsWindow : Window
 {
+    // 与 OSSService.LoadConfig 读取的位置一致：程序所在目录
+    private static readonly string ConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
+
     public SettingsWindow(OSSConfig existingConfig = null)
     {
         InitializeComponent();
@@ -31,9 +34,9 @@ public partial class SettingsWindow : Window
     {
         try
         {
-            if (File.Exists("config.json"))
+            if (File.Exists(ConfigPath))
             {
-                string json = File.ReadAllText("config.json");
+                string json = File.ReadAllText(ConfigPath);
                 var config = JsonSerializer.Deserialize<OSSConfig>(json);
                 if (config != null)
                 {
@@ -69,7 +72,7 @@ public partial class SettingsWindow : Window
         {
             var options = new JsonSerializerOptions { WriteIndented = true };
             string json = JsonSerializer.Serialize(config, options);
-            File.WriteAllText("config.json", json);
+            File.WriteAllText(ConfigPath, json);
 
             this.DialogResult = true;
             this.Close();

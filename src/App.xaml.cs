@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MELDAREL;
+
+public partial class App : Application
+{
+}
