@@ -30,6 +30,13 @@ public class OSSServiceTests : IDisposable
     private static async Task<IEnumerable<string>> FileKeys(OSSService service, string prefix) =>
         (await service.ListObjectsByFolderAsync(prefix)).Files.Select(f => f.Key);
 
+    // One more object than a listing page (1000) holds.
+    private async Task UploadMoreThanAPage(OSSService service, string prefix)
+    {
+        string path = LocalFile("page.txt", "p");
+        await Task.WhenAll(Enumerable.Range(0, 1001).Select(i => service.UploadFileAsync(path, $"{prefix}{i:D4}.txt")));
+    }
+
     public void Dispose() => Directory.Delete(_localDir, true);
 
     [Fact]
@@ -46,6 +53,14 @@ public class OSSServiceTests : IDisposable
         var file = Assert.Single(files);
         Assert.Equal(("list/docs/a.txt", (long?)5), (file.Key, file.Size));
         Assert.NotNull(file.LastModified);
+    }
+
+    [Fact]
+    public async Task ListObjectsByFolder_ReadsEveryPageOfTheListing()
+    {
+        var service = Service();
+        await UploadMoreThanAPage(service, "listpages/");
+        Assert.Equal(1001, (await FileKeys(service, "listpages/")).Count());
     }
 
     [Fact]
@@ -128,6 +143,18 @@ public class OSSServiceTests : IDisposable
         Assert.Equal("a", File.ReadAllText(Path.Combine(target, "downfolder", "d", "a.txt")));
         Assert.Equal("b", File.ReadAllText(Path.Combine(target, "downfolder", "d", "sub", "b.txt")));
         Assert.Equal(2, Directory.GetFiles(target, "*", SearchOption.AllDirectories).Length);
+    }
+
+    [Fact]
+    public async Task DownloadFolder_ReadsEveryPageOfTheListing()
+    {
+        var service = Service();
+        await UploadMoreThanAPage(service, "downpages/");
+        string target = Path.Combine(_localDir, "out");
+
+        await service.DownloadFolderAsync("downpages/", target);
+
+        Assert.Equal(1001, Directory.GetFiles(Path.Combine(target, "downpages")).Length);
     }
 
     [Fact]

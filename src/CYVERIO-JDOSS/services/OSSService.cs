@@ -63,22 +63,29 @@ public class OSSService
 
         try
         {
-            var request = new ListObjectsV2Request
+            var folders = new List<string>();
+            var files = new List<(string Key, long? Size, DateTime? LastModified)>();
+            string? continuationToken = null;
+            do
             {
-                BucketName = _config.BucketName,
-                Prefix = prefix,
-                Delimiter = "/"
-            };
+                var request = new ListObjectsV2Request
+                {
+                    BucketName = _config.BucketName,
+                    Prefix = prefix,
+                    Delimiter = "/",
+                    ContinuationToken = continuationToken
+                };
 
-            var response = await _s3Client.ListObjectsV2Async(request);
+                var response = await _s3Client.ListObjectsV2Async(request);
 
-            return (
-                response.CommonPrefixes ?? new List<string>(),
-                (response.S3Objects ?? new List<S3Object>())
-                .Where(x => x.Key != prefix && !x.Key.EndsWith("/"))
-                .Select(x => (x.Key, (long?)x.Size, (DateTime?)x.LastModified))
-                .ToList()
-            );
+                folders.AddRange(response.CommonPrefixes ?? new List<string>());
+                files.AddRange((response.S3Objects ?? new List<S3Object>())
+                    .Where(x => x.Key != prefix && !x.Key.EndsWith("/"))
+                    .Select(x => (x.Key, (long?)x.Size, (DateTime?)x.LastModified)));
+                continuationToken = response.NextContinuationToken;
+            } while (!string.IsNullOrEmpty(continuationToken));
+
+            return (folders, files);
         }
         catch (Exception ex)
         {
@@ -206,36 +213,42 @@ public class OSSService
     {
         if (!IsReady) return;
 
-        // 1. 获取该文件夹下的所有对象 Key
-        var request = new ListObjectsV2Request
-        {
-            BucketName = _config.BucketName,
-            Prefix = prefix // 只列出以此文件夹开头的对象
-        };
-
-        var response = await _s3Client.ListObjectsV2Async(request);
-
         string baseFull = Path.GetFullPath(string.IsNullOrEmpty(localBase) ? "." : localBase);
         if (!baseFull.EndsWith(Path.DirectorySeparatorChar))
             baseFull += Path.DirectorySeparatorChar;
 
-        foreach (var obj in response.S3Objects)
+        string? continuationToken = null;
+        do
         {
-            // 跳过文件夹本身的标识对象（以 / 结尾的）
-            if (obj.Key.EndsWith("/")) continue;
+            // 1. 获取该文件夹下的所有对象 Key
+            var request = new ListObjectsV2Request
+            {
+                BucketName = _config.BucketName,
+                Prefix = prefix, // 只列出以此文件夹开头的对象
+                ContinuationToken = continuationToken
+            };
 
-            // 2. 构造本地完整物理路径
-            string relativePath = obj.Key;
-            string localFilePath = Path.GetFullPath(Path.Combine(baseFull, relativePath.Replace('/', Path.DirectorySeparatorChar)));
+            var response = await _s3Client.ListObjectsV2Async(request);
 
-            // 跳过会落到本地目标目录之外的对象
-            if (!localFilePath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase)) continue;
+            foreach (var obj in response.S3Objects)
+            {
+                // 跳过文件夹本身的标识对象（以 / 结尾的）
+                if (obj.Key.EndsWith("/")) continue;
 
-            // 3. 确保本地子目录存在
-            Directory.CreateDirectory(Path.GetDirectoryName(localFilePath)!);
+                // 2. 构造本地完整物理路径
+                string relativePath = obj.Key;
+                string localFilePath = Path.GetFullPath(Path.Combine(baseFull, relativePath.Replace('/', Path.DirectorySeparatorChar)));
 
-            // 4. 开始下载单文件
-            await DownloadFileAsync(obj.Key, localFilePath);
-        }
+                // 跳过会落到本地目标目录之外的对象
+                if (!localFilePath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase)) continue;
+
+                // 3. 确保本地子目录存在
+                Directory.CreateDirectory(Path.GetDirectoryName(localFilePath)!);
+
+                // 4. 开始下载单文件
+                await DownloadFileAsync(obj.Key, localFilePath);
+            }
+            continuationToken = response.NextContinuationToken;
+        } while (!string.IsNullOrEmpty(continuationToken));
     }
 }
