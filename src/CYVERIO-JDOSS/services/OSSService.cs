@@ -236,8 +236,7 @@ public class OSSService
                 if (obj.Key.EndsWith("/")) continue;
 
                 // 2. 构造本地完整物理路径
-                string relativePath = obj.Key;
-                string localFilePath = Path.GetFullPath(Path.Combine(baseFull, relativePath.Replace('/', Path.DirectorySeparatorChar)));
+                string localFilePath = Path.GetFullPath(Path.Combine(baseFull, obj.Key.Replace('/', Path.DirectorySeparatorChar)));
 
                 // 跳过会落到本地目标目录之外的对象
                 if (!localFilePath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase)) continue;
