@@ -21,7 +21,7 @@ public class OSSService
     {
         try
         {
-            string configPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
+            string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
             if (!File.Exists(configPath))
             {
                 _s3Client = null; // 没配置就记得重置客户端，防止残留旧连接
@@ -96,7 +96,7 @@ public class OSSService
     public async Task UploadFileAsync(string localPath, string objectKey)
     {
         if (!IsReady) return;
-        var putRequest = new Amazon.S3.Model.PutObjectRequest
+        var putRequest = new PutObjectRequest
         {
             BucketName = _config.BucketName,
             Key = objectKey.Replace('\\', '/'),
@@ -140,7 +140,7 @@ public class OSSService
     {
         if (!IsReady) return;
         string key = currentPrefix + (folderName.EndsWith("/") ? folderName : folderName + "/");
-        var putRequest = new Amazon.S3.Model.PutObjectRequest
+        var putRequest = new PutObjectRequest
         {
             BucketName = _config.BucketName,
             Key = key,
